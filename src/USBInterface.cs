@@ -390,9 +390,7 @@ namespace CommunicationInterfaces
                 try
                 {
                     _status = _mydevice.Read(_readbyte, 1, ref _actuallyread);
-                    // The byte count is not checked here, so a read that returns no data appends
-                    // the previous buffer content again.
-                    if (_status != FTDI.FT_STATUS.FT_OK)
+                    if (_status != FTDI.FT_STATUS.FT_OK || _actuallyread != 1)
                         throw new InvalidOperationException();
 
 
