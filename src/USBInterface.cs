@@ -130,8 +130,9 @@ namespace CommunicationInterfaces
             }
             catch (Exception e)
             {
-                // Every setup failure, including a wrong baud rate, is wrapped into one exception
-                // with the cause kept as the inner exception.
+                // Every setup failure, including a wrong baud rate, closes the port again and is
+                // wrapped into one exception with the cause kept as the inner exception.
+                CloseConnection();
                 throw new InvalidOperationException("USB port could not be set up", e);
             }
 
@@ -164,9 +165,9 @@ namespace CommunicationInterfaces
                 throw new ArgumentNullException("DataBytes", "No data array was passed to send");
             // offset may equal DataBytes.Length only when count is 0, which sends an empty array.
             if ((offset < 0) || (offset > DataBytes.Length))
-                throw new ArgumentNullException("offset", "Offset cannot be less than 0 or larger than the length of DataBytes");
+                throw new ArgumentOutOfRangeException("offset", "Offset cannot be less than 0 or larger than the length of DataBytes");
             if (count < 0 || count + offset > DataBytes.Length)
-                throw new ArgumentNullException("count", "Count cannot be less than zero ot larger than the length of DataBytes when counting from offset");
+                throw new ArgumentOutOfRangeException("count", "Count cannot be less than zero ot larger than the length of DataBytes when counting from offset");
             FTDI.FT_STATUS _status = FTDI.FT_STATUS.FT_OK;
             uint _writtenbytes = 0;
             // The requested slice is copied into its own array because Write takes a buffer
@@ -368,9 +369,9 @@ namespace CommunicationInterfaces
                 _toreturn.Append(Encoding.ASCII.GetString(_readbyte));
             }
             string _returnstring = _toreturn.ToString();
-            // A leading \n left over from a preceding \r\n answer is dropped before the newline
-            // string is cut off the end.
-            if (_returnstring.StartsWith("\n"))
+            // A leading \n left over from a preceding \r\n answer is dropped, unless it is the
+            // newline string itself, before the newline string is cut off the end.
+            if (_returnstring.StartsWith("\n") && _returnstring.Length > _newLineString.Length)
                 _returnstring = _returnstring.Substring(1);
             // Returns an empty string when the reply consists only of the newline string.
             return _returnstring.Substring(0, _returnstring.Length - _newLineString.Length);

@@ -20,6 +20,7 @@ namespace CommunicationInterfaces.Tests
         readonly StringBuilder _received = new StringBuilder();
         readonly StringBuilder _afterV = new StringBuilder();
         TcpClient _client;
+        readonly ManualResetEventSlim _closed = new ManualResetEventSlim();
 
         public FakeReader(params string[] answers)
         {
@@ -71,6 +72,7 @@ namespace CommunicationInterfaces.Tests
                 }
             }
             catch (Exception) { }
+            _closed.Set();
         }
 
         /// <summary>All that was received, the wake strings included</summary>
@@ -90,6 +92,12 @@ namespace CommunicationInterfaces.Tests
                 Thread.Sleep(10);
             }
             lock (_received) return _afterV.ToString();
+        }
+
+        /// <summary>Waits up to two seconds for the line to be closed</summary>
+        public bool LineClosed()
+        {
+            return _closed.Wait(2000);
         }
 
         /// <summary>The reader closes its end of the line</summary>

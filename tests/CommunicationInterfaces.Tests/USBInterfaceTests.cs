@@ -44,6 +44,7 @@ namespace CommunicationInterfaces.Tests
                 Assert.Equal("USB port could not be set up", e.Message);
                 Assert.Equal("Wrong baudrate detected", e.InnerException.Message);
                 Assert.EndsWith("V\rk\r", reader.Received);
+                Assert.True(reader.LineClosed());
             }
         }
 
@@ -98,10 +99,10 @@ namespace CommunicationInterfaces.Tests
                 Assert.Throws<ArgumentNullException>(() => usb.send(null));
                 Assert.Throws<ArgumentNullException>(() => usb.setnewline(null));
                 Assert.Equal("DataBytes", Assert.Throws<ArgumentNullException>(() => usb.send(null, 0, 0)).ParamName);
-                Assert.Equal("offset", Assert.Throws<ArgumentNullException>(() => usb.send(new byte[4], -1, 1)).ParamName);
-                Assert.Equal("offset", Assert.Throws<ArgumentNullException>(() => usb.send(new byte[4], 5, 0)).ParamName);
-                Assert.Equal("count", Assert.Throws<ArgumentNullException>(() => usb.send(new byte[4], 2, 3)).ParamName);
-                Assert.Equal("count", Assert.Throws<ArgumentNullException>(() => usb.send(new byte[4], 0, -1)).ParamName);
+                Assert.Equal("offset", Assert.Throws<ArgumentOutOfRangeException>(() => usb.send(new byte[4], -1, 1)).ParamName);
+                Assert.Equal("offset", Assert.Throws<ArgumentOutOfRangeException>(() => usb.send(new byte[4], 5, 0)).ParamName);
+                Assert.Equal("count", Assert.Throws<ArgumentOutOfRangeException>(() => usb.send(new byte[4], 2, 3)).ParamName);
+                Assert.Equal("count", Assert.Throws<ArgumentOutOfRangeException>(() => usb.send(new byte[4], 0, -1)).ParamName);
             }
         }
 
