@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Collections.Generic;
 using System.Threading;
-using System.Linq;
 using System.Text;
 using FTD2XX_NET;
 
@@ -53,26 +52,26 @@ namespace CommunicationInterfaces
                 // gaps; their write results are not checked.
                 uint _numbWr = 0;
                 _mydevice.Write("WAK 5E70\r", 9, ref _numbWr);
-                System.Threading.Thread.Sleep(10);
+                Thread.Sleep(10);
                 _mydevice.Write("WAK 5E70\r", 9, ref _numbWr);
 
-                System.Threading.Thread.Sleep(10);
+                Thread.Sleep(10);
                 _mydevice.Write("WAK\r", 4, ref _numbWr);
-                System.Threading.Thread.Sleep(10);
+                Thread.Sleep(10);
                 _mydevice.Write("BRK 9977\r", 9, ref _numbWr);
-                System.Threading.Thread.Sleep(10);
+                Thread.Sleep(10);
                 _mydevice.Write("BRK\r", 4, ref _numbWr);
-                System.Threading.Thread.Sleep(10);
+                Thread.Sleep(10);
                 _mydevice.Write("COF 4F5E\r", 9, ref _numbWr);
-                System.Threading.Thread.Sleep(10);
+                Thread.Sleep(10);
                 _mydevice.Write("NEF\r", 4, ref _numbWr);
-                System.Threading.Thread.Sleep(10);
+                Thread.Sleep(10);
                 _mydevice.Write("#C0#\r", 5, ref _numbWr);
-                System.Threading.Thread.Sleep(10);
+                Thread.Sleep(10);
                 _mydevice.Write("#P#\r", 4, ref _numbWr);
-                System.Threading.Thread.Sleep(10);
+                Thread.Sleep(10);
                 _mydevice.Write("\r00210201\r", 10, ref _numbWr);
-                System.Threading.Thread.Sleep(10);
+                Thread.Sleep(10);
 
                 // V is sent last, and its reply bytes are read to find out whether the chosen baud
                 // rate works.
@@ -81,9 +80,9 @@ namespace CommunicationInterfaces
 
 
                 uint _numbRd = 0;
-                DateTime _lastAction = System.DateTime.Now;
-                DateTime _start = System.DateTime.Now;
-                TimeSpan _sinceStart = System.DateTime.Now.Subtract(_start);
+                DateTime _lastAction = DateTime.Now;
+                DateTime _start = DateTime.Now;
+                TimeSpan _sinceStart = DateTime.Now.Subtract(_start);
                 // Reads for about two seconds and keeps only the last byte received; a valid reply
                 // ends in \r or \n.
                 while (_sinceStart.Seconds < 2)
@@ -94,14 +93,14 @@ namespace CommunicationInterfaces
                         {
                             throw new InvalidOperationException("Status error reported on USB port - is it still connected?");
                         }
-                        _lastAction = System.DateTime.Now;
-                        _sinceStart = System.DateTime.Now.Subtract(_start);
+                        _lastAction = DateTime.Now;
+                        _sinceStart = DateTime.Now.Subtract(_start);
                     }
                     catch (IOException)
                     {
                         // TimeSpan.Seconds is the seconds part only, so these checks rely on
                         // intervals under one minute.
-                        if (System.DateTime.Now.Subtract(_lastAction).Seconds >= 1)
+                        if (DateTime.Now.Subtract(_lastAction).Seconds >= 1)
                             break;
                         else
                             continue;
@@ -113,7 +112,7 @@ namespace CommunicationInterfaces
                     try
                     {
                         _mydevice.Write("k\r", 2, ref _numbWr);
-                        System.Threading.Thread.Sleep(10);
+                        Thread.Sleep(10);
                         read();
                         try
                         {
@@ -507,7 +506,7 @@ namespace CommunicationInterfaces
         public void CloseConnection()
         {
             // Safe to call more than once; it does nothing if the port is already closed.
-            if (this._mydevice != null && _mydevice.IsOpen)
+            if (_mydevice != null && _mydevice.IsOpen)
                 _mydevice.Close();
         }
         internal static string _computeCRC(string _tocompute)
@@ -515,7 +514,7 @@ namespace CommunicationInterfaces
             if (_tocompute == null)
                 throw new ArgumentNullException("_tocompute",
                     "The string passed to the CRC computation function was null");
-            byte[] _chararray = System.Text.Encoding.ASCII.GetBytes(_tocompute);
+            byte[] _chararray = Encoding.ASCII.GetBytes(_tocompute);
             int i; int j;
             // CRC-16 with start value 0xFFFF and reflected polynomial 0x8408, processed least
             // significant bit first; the result is four uppercase hex digits with no final
@@ -529,7 +528,7 @@ namespace CommunicationInterfaces
                     if ((crc16_value & 1) == 0)
                         crc16_value >>= 1;
                     else
-                        crc16_value = (ushort)((crc16_value >> 1) ^ (0x8408));
+                        crc16_value = (ushort)((crc16_value >> 1) ^ 0x8408);
                 }
             }
             // X4 pads to exactly four digits, so a CRC of 0x00AB gives "00AB"; _checkCRC relies on
@@ -589,8 +588,7 @@ namespace CommunicationInterfaces
                 FTDI.FT_DEVICE_INFO_NODE[] _DeviceList = new FTDI.FT_DEVICE_INFO_NODE[numbDevs];
                 if (mydevice.GetDeviceList(_DeviceList) != FTDI.FT_STATUS.FT_OK)
                     throw new InvalidOperationException("Error reading node infos");
-                int i = 0;
-                for (i = 0; i < _DeviceList.Length; i++)
+                for (int i = 0; i < _DeviceList.Length; i++)
                 {
                     //if the ID is one of the predefined ones...
                     if (_DeviceList[i].ID == 0x04036015 || _DeviceList[i].ID == 0x04036001 ||
